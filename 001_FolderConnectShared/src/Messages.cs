@@ -21,3 +21,24 @@ public sealed record RequestConnectionResponse(int ConnectionRequestId);
 /// The three connection details default to null, so a rejection can be built from Approve alone.
 /// </summary>
 public sealed record RespondToConnectionRequest(bool Approve, string? HostEndpoints = null, string? SessionToken = null, string? CertificateThumbprint = null);
+
+public sealed record ConnectionRequestedMessage(int ConnectionRequestId, int InvitationId, string GuestDeviceId, FolderPermissions Permissions);
+
+/// <summary>
+/// SessionToken is set on approvals only; MainWindow reads it after checking Approved.
+/// </summary>
+public sealed record ConnectionDecidedMessage(
+    int ConnectionRequestId,
+    string HostDeviceId,
+    bool Approved,
+    string HostEndpoints,
+    string? SessionToken,
+    string CertificateThumbprint,
+    FolderPermissions Permissions);
+
+public sealed record RelaySessionRequestedMessage(string Token);
+
+public sealed record RelayRequestRequest(int ConnectionId);
+public sealed record RelayRequestResponse(int RelayPort, string Token);
+
+public sealed record FileActivityReportRequest(int ConnectionId, string OperationType, string? FileName, long? Bytes);

@@ -10,6 +10,21 @@ using Microsoft.Win32;
 namespace FolderConnect.Client;
 
 /// <summary>
+/// One row of the remote listing. The type name is looked up on each read, as LocalEntryRow does.
+/// </summary>
+public sealed class FileEntryRow
+{
+    public P2PEntry Entry { get; }
+    public string Name => Entry.Name;
+    public string Type => ShellIconCache.GetTypeName(Entry.Name, Entry.IsDirectory);
+
+    public FileEntryRow(P2PEntry entry)
+    {
+        Entry = entry;
+    }
+}
+
+/// <summary>
 /// The remote-folder browser shown while connected to a host. Talks to the host
 /// directly over a P2P connection (<see cref="P2PFileClient"/>) - no central
 /// server is involved in the file transfers themselves.
@@ -48,10 +63,10 @@ public partial class FileBrowserControl : UserControl
         // Each connection starts at the share root, which is the empty path.
         _currentPath = "";
 
-        UploadButton.IsEnabled = permissions.HasFlag(FolderPermissions.Write);
+        UploadButton.IsEnabled = permissions.HasFlag(FolderPermissions.Upload);
         DownloadButton.IsEnabled = permissions.HasFlag(FolderPermissions.Download);
-        OpenButton.IsEnabled = permissions.HasFlag(FolderPermissions.Open);
-        NewFolderButton.IsEnabled = permissions.HasFlag(FolderPermissions.NewFolder);
+        OpenButton.IsEnabled = permissions.HasFlag(FolderPermissions.OpenRemote);
+        NewFolderButton.IsEnabled = permissions.HasFlag(FolderPermissions.CreateFolder);
         RenameButton.IsEnabled = permissions.HasFlag(FolderPermissions.Rename);
         DeleteButton.IsEnabled = permissions.HasFlag(FolderPermissions.Delete);
 
@@ -214,7 +229,7 @@ public partial class FileBrowserControl : UserControl
 
     private void EntriesList_DragEnter(object sender, DragEventArgs e)
     {
-        var canAccept = _permissions.HasFlag(FolderPermissions.Write) && e.Data.GetDataPresent(DataFormats.FileDrop);
+        var canAccept = _permissions.HasFlag(FolderPermissions.Upload) && e.Data.GetDataPresent(DataFormats.FileDrop);
         e.Effects = canAccept ? DragDropEffects.Copy : DragDropEffects.None;
         if (canAccept)
             UiAnimations.FadeIn(DropHintOverlay, durationMs: 150);
@@ -232,7 +247,7 @@ public partial class FileBrowserControl : UserControl
 
         // DragEnter only sets the cursor effect, so the drop re-checks the permission and the
         // format itself.
-        if (!_permissions.HasFlag(FolderPermissions.Write) || !e.Data.GetDataPresent(DataFormats.FileDrop))
+        if (!_permissions.HasFlag(FolderPermissions.Upload) || !e.Data.GetDataPresent(DataFormats.FileDrop))
             return;
 
         // File.Exists filters out dropped folders, so only plain files are uploaded.
@@ -476,12 +491,12 @@ public partial class FileBrowserControl : UserControl
     /// <summary>
     /// Watches the temp copy for local edits (size or last-modified changes). After a
     /// short debounce, if the user confirms, uploads the changed temp file back over
-    /// the host's original path. Only set up when the host granted Write access.
+    /// the host's original path. Only set up when the host granted Upload access.
     /// </summary>
     private void WatchForEditsAndOfferToSyncBack(string tempPath, string remotePath)
     {
-        // Changes can only be pushed back with Write access, so no watcher is set up without it.
-        if (!_permissions.HasFlag(FolderPermissions.Write))
+        // Changes can only be pushed back with Upload access, so no watcher is set up without it.
+        if (!_permissions.HasFlag(FolderPermissions.Upload))
             return;
 
         var directory = Path.GetDirectoryName(tempPath)!;

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using FolderConnect.Client.Services;
 using FolderConnect.Shared;
 using System.Media;
@@ -588,7 +589,7 @@ public partial class MainWindow : Window
                     approve: true,
                     hostEndpoints: _p2pServer.GetLocalEndpointsString(),
                     sessionToken: sessionToken,
-                    hostCertificateThumbprint: _p2pServer.CertificateThumbprint);
+                    certificateThumbprint: _p2pServer.CertificateThumbprint);
 
                 // The grant is stored only after the server has accepted the response.
                 _shareStore.SaveGuestGrant(new GuestFolderGrant(message.GuestDeviceId, pending.FolderPath, message.Permissions));

@@ -138,7 +138,7 @@ public sealed class P2PFileClient : IAsyncDisposable
 
     public async Task<P2PEntry[]> ListDirectoryAsync(string path, CancellationToken ct = default)
     {
-        var response = await SendAsync(new P2PRequest(P2POperationType.ListDirectory, path, null, null), ct);
+        var response = await SendAsync(new P2PRequest(P2POperationType.List, path, null, null), ct);
         EnsureSuccess(response);
         return response.Entries ?? [];
     }
@@ -148,7 +148,7 @@ public sealed class P2PFileClient : IAsyncDisposable
         await _lock.WaitAsync(ct);
         try
         {
-            await P2PFraming.WriteMessageAsync(_stream, new P2PRequest(P2POperationType.DownloadFile, path, null, null), ct);
+            await P2PFraming.WriteMessageAsync(_stream, new P2PRequest(P2POperationType.Download, path, null, null), ct);
             var response = await P2PFraming.ReadMessageAsync<P2PResponse>(_stream, ct);
             EnsureSuccess(response);
 
@@ -193,7 +193,7 @@ public sealed class P2PFileClient : IAsyncDisposable
         {
             await P2PFraming.WriteMessageAsync(
                 _stream,
-                new P2PRequest(P2POperationType.UploadFile, path, null, length),
+                new P2PRequest(P2POperationType.Upload, path, null, length),
                 ct);
 
             // The host must accept before any data is sent. A refusal throws before the source

@@ -1,5 +1,6 @@
 using FolderConnect.Shared;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -163,7 +164,7 @@ public sealed class P2PFileServer
                 return;
             }
 
-            await P2PFraming.WriteMessageAsync(sslStream, new P2PAuthResponse(true));
+            await P2PFraming.WriteMessageAsync(sslStream, new P2PAuthResponse(true, ""));
             // Recorded only after a successful login so RevokeSession can close it.
             _activeConnections[auth.GuestDeviceId] = client;
             GuestConnected?.Invoke(auth.GuestDeviceId);
@@ -224,7 +225,7 @@ public sealed class P2PFileServer
                 await HandleUploadAsync(stream, session, guestDeviceId, resolvedPath, request.Length.GetValueOrDefault());
                 break;
             case P2POperationType.CreateFolder:
-                await HandleSimpleOperationAsync(stream, session, guestDeviceId, FolderPermissions.Create, "CreateFolder", Path.GetFileName(resolvedPath), null,
+                await HandleSimpleOperationAsync(stream, session, guestDeviceId, FolderPermissions.CreateFolder, "CreateFolder", Path.GetFileName(resolvedPath), null,
                     () => Directory.CreateDirectory(resolvedPath));
                 break;
             case P2POperationType.Rename:

@@ -1,0 +1,107 @@
+using System.Collections.Concurrent;
+using FolderConnect.Client.Services;
+using FolderConnect.Shared;
+using static FolderConnect.Tests.TestSupport;
+
+namespace FolderConnect.Tests;
+
+/// <summary>
+/// Host and guest on 127.0.0.1, joined as MainWindow.RespondAsync and ShowConnectionDecision join
+/// them. No server: the API client is only there for a relay fallback, which dials a closed port.
+/// </summary>
+public sealed class PeerSessionTests
+{
+    private const FolderPermissions All = FolderPermissions.View | FolderPermissions.Download | FolderPermissions.Upload
+        | FolderPermissions.CreateFolder | FolderPermissions.Rename | FolderPermissions.Delete;
+
+    private readonly string _folder = NewFolder();
+    private readonly P2PFileServer _server = new(NewPeerCertificate());
+    private readonly FolderConnectApiClient _noServer = new(new Uri("http://127.0.0.1:9"), new ClientSettingsStore());
+
+    public PeerSessionTests() => _server.Start();
+
+    private Task<P2PFileClient> ConnectAsync(string sessionToken = "session", string? thumbprint = null) =>
+        P2PFileClient.ConnectAsync($"127.0.0.1:{_server.Port}", thumbprint ?? _server.CertificateThumbprint,
+            "guest", sessionToken, _noServer, 42);
+
+    private string NewLocalFile(int length)
+    {
+        var path = Path.Combine(NewFolder(), "local.bin");
+        File.WriteAllBytes(path, Enumerable.Range(0, length).Select(i => (byte)i).ToArray());
+        return path;
+    }
+
+    [Fact]
+    public async Task GuestWorksInTheSharedFolder()
+    {
+        var operations = new ConcurrentQueue<(int, string, string)>();
+        _server.FileOperationCompleted += (_, connectionId, operation, fileName, _) => operations.Enqueue((connectionId, operation, fileName));
+        var disconnected = NextAsync<string>(handler => _server.GuestDisconnected += handler);
+        _server.RegisterSession("guest", new HostedShareSession("session", _folder, All, 42));
+        var source = NewLocalFile(100_000);
+        var downloaded = Path.Combine(NewFolder(), "back.bin");
+
+        var client = await ConnectAsync();
+        await client.CreateFolderAsync("docs");
+        // More than one 81920-byte buffer, so the length-bounded loops on both sides run twice.
+        await client.UploadFileAsync("docs/up.bin", source);
+        await client.DownloadFileAsync("docs/up.bin", downloaded);
+        Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(Path.Combine(_folder, "docs", "up.bin")));
+        Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(downloaded));
+
+        // The new name lands beside the old one, in docs.
+        await client.RenameAsync("docs/up.bin", "moved.bin");
+        Assert.True(File.Exists(Path.Combine(_folder, "docs", "moved.bin")));
+        var listing = await client.ListDirectoryAsync("docs");
+        Assert.Equal(("moved.bin", false, 100_000L), (listing.Single().Name, listing.Single().IsDirectory, listing.Single().Size));
+
+        await client.DeleteAsync("docs");
+        Assert.False(Directory.Exists(Path.Combine(_folder, "docs")));
+        Assert.Empty(await client.ListDirectoryAsync(""));
+
+        await client.DisposeAsync();
+        Assert.Equal("guest", await disconnected);
+        Assert.Equal(
+            [(42, "CreateFolder", "docs"), (42, "Upload", "up.bin"), (42, "Download", "up.bin"), (42, "Rename", "moved.bin"), (42, "Delete", "docs")],
+            operations);
+    }
+
+    [Fact]
+    public async Task RefusalsWriteNothingAndKeepTheConnection()
+    {
+        _server.RegisterSession("guest", new HostedShareSession("session", _folder, FolderPermissions.View, 42));
+        await using var client = await ConnectAsync();
+
+        var upload = await Assert.ThrowsAsync<InvalidOperationException>(() => client.UploadFileAsync("x.bin", NewLocalFile(10)));
+        Assert.Equal("Upload permission not granted.", upload.Message);
+        Assert.False(File.Exists(Path.Combine(_folder, "x.bin")));
+
+        var escape = await Assert.ThrowsAsync<InvalidOperationException>(() => client.ListDirectoryAsync("../x"));
+        Assert.Equal("Path escapes the shared folder.", escape.Message);
+        Assert.Empty(await client.ListDirectoryAsync(""));
+    }
+
+    [Fact]
+    public async Task WrongTokenOrThumbprintFailsToConnect()
+    {
+        _server.RegisterSession("guest", new HostedShareSession("session", _folder, All, 42));
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => ConnectAsync(sessionToken: "other"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => ConnectAsync(thumbprint: new string('0', 40)));
+    }
+
+    [Fact]
+    public async Task RevokingASessionDisconnectsTheGuest()
+    {
+        _server.RegisterSession("guest", new HostedShareSession("session", _folder, All, 42));
+        await using var client = await ConnectAsync();
+        // A first reply shows the connection is live on the host.
+        await client.ListDirectoryAsync("");
+        var disconnected = NextAsync<string>(handler => _server.GuestDisconnected += handler);
+
+        _server.RevokeSession("guest");
+
+        Assert.Equal("guest", await disconnected);
+        await Assert.ThrowsAnyAsync<Exception>(() => client.ListDirectoryAsync(""));
+    }
+}
