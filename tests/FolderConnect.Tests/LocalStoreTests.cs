@@ -7,7 +7,8 @@ using static FolderConnect.Tests.TestSupport;
 namespace FolderConnect.Tests;
 
 /// <summary>
-/// The stores share one settings file, so their tests run in this one class, one after another.
+/// ClientSettingsStore and ServerCertificateTrust share one settings file, so these tests run in one
+/// class, one after another.
 /// </summary>
 public sealed class LocalStoreTests
 {

@@ -72,8 +72,10 @@ public sealed class ServerJobTests(StandInServerFixture server)
             sessionToken: "session", certificateThumbprint: p2pServer.CertificateThumbprint);
         var decision = await decided;
 
+        // Bounded, so a relay that pairs no one fails the test rather than hanging it.
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
         await using var client = await P2PFileClient.ConnectAsync(decision.HostEndpoints, decision.CertificateThumbprint,
-            guest.Id, decision.SessionToken!, guest.Api, decision.ConnectionRequestId);
+            guest.Id, decision.SessionToken!, guest.Api, decision.ConnectionRequestId, timeout.Token);
 
         Assert.Equal(["shared.txt"], (await client.ListDirectoryAsync("")).Select(entry => entry.Name));
         p2pServer.Stop();

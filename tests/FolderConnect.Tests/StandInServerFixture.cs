@@ -13,6 +13,7 @@ public sealed class StandInServerFixture : IAsyncLifetime
 {
     private readonly WebApplication _app = StandInServer.Build(["--urls", "http://127.0.0.1:0"]);
     private readonly ClientSettingsStore _settings = new();
+    private readonly List<PresenceClient> _presenceClients = [];
 
     public Uri BaseAddress { get; private set; } = null!;
 
@@ -22,7 +23,15 @@ public sealed class StandInServerFixture : IAsyncLifetime
         BaseAddress = new Uri(_app.Urls.First());
     }
 
-    public async Task DisposeAsync() => await _app.StopAsync();
+    public async Task DisposeAsync()
+    {
+        // Open hub connections would hold the server's shutdown until its timeout.
+        foreach (var presence in _presenceClients)
+        {
+            await presence.DisposeAsync();
+        }
+        await _app.StopAsync();
+    }
 
     /// <summary>
     /// What MainWindow.StartAsync does for a new device: register, log in, set the token, join
@@ -35,6 +44,7 @@ public sealed class StandInServerFixture : IAsyncLifetime
         var login = (await api.LoginAsync(registration.DeviceId, registration.Secret))!;
         api.SetAccessToken(login.AccessToken);
         var presence = new PresenceClient(BaseAddress, login.AccessToken, _settings);
+        _presenceClients.Add(presence);
         await presence.ConnectAsync();
         return new SignedInDevice(registration.DeviceId, api, presence);
     }
