@@ -491,11 +491,11 @@ public partial class FileBrowserControl : UserControl
     /// <summary>
     /// Watches the temp copy for local edits (size or last-modified changes). After a
     /// short debounce, if the user confirms, uploads the changed temp file back over
-    /// the host's original path. Only set up when the host granted Upload access.
+    /// the host's original path. Only set up when the host granted Write access.
     /// </summary>
     private void WatchForEditsAndOfferToSyncBack(string tempPath, string remotePath)
     {
-        // Changes can only be pushed back with Upload access, so no watcher is set up without it.
+        // Changes can only be pushed back with Write access, so no watcher is set up without it.
         if (!_permissions.HasFlag(FolderPermissions.Upload))
             return;
 

@@ -9,7 +9,8 @@ namespace FolderConnect.Server;
 
 public sealed class Relay(ServerState state) : IHostedService
 {
-    private readonly TcpListener _listener = new(IPAddress.Any, P2PRelayDefaults.Port);
+    // Loopback only, like the API in the start command: this stand-in serves this machine.
+    private readonly TcpListener _listener = new(IPAddress.Loopback, P2PRelayDefaults.Port);
 
     public Task StartAsync(CancellationToken ct)
     {
