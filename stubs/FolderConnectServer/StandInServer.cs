@@ -17,18 +17,21 @@ public static class StandInServer
         var state = app.Services.GetRequiredService<ServerState>();
         var hub = app.Services.GetRequiredService<IHubContext<PresenceHub>>();
 
-        // Everything but register and login needs a valid token, the hub included.
+        // Everything but register and login needs a valid token, the hub included. The device it
+        // names is kept for the endpoint, so the token is looked up once a request.
         app.Use(async (context, next) =>
         {
-            if (context.Request.Path.StartsWithSegments("/api/devices") || state.DeviceOf(context) is not null)
+            var deviceId = state.DeviceOf(context);
+            if (context.Request.Path.StartsWithSegments("/api/devices") || deviceId is not null)
             {
+                context.Items["device"] = deviceId;
                 await next();
                 return;
             }
             context.Response.StatusCode = StatusCodes.Status401Unauthorized;
         });
 
-        string Caller(HttpContext context) => state.DeviceOf(context)!;
+        static string Caller(HttpContext context) => (string)context.Items["device"]!;
 
         app.MapPost("/api/devices/register", (DeviceRegistrationRequest _) =>
         {
