@@ -9,7 +9,7 @@ namespace FolderConnect.Tests;
 /// Host and guest on 127.0.0.1, joined as MainWindow.RespondAsync and ShowConnectionDecision join
 /// them. No server: the API client is only there for a relay fallback, which dials a closed port.
 /// </summary>
-public sealed class PeerSessionTests
+public sealed class PeerSessionTests : IDisposable
 {
     private const FolderPermissions All = FolderPermissions.View | FolderPermissions.Download | FolderPermissions.Upload
         | FolderPermissions.CreateFolder | FolderPermissions.Rename | FolderPermissions.Delete;
@@ -19,6 +19,8 @@ public sealed class PeerSessionTests
     private readonly FolderConnectApiClient _noServer = new(new Uri("http://127.0.0.1:9"), new ClientSettingsStore());
 
     public PeerSessionTests() => _server.Start();
+
+    public void Dispose() => _server.Stop();
 
     private Task<P2PFileClient> ConnectAsync(string sessionToken = "session", string? thumbprint = null) =>
         P2PFileClient.ConnectAsync($"127.0.0.1:{_server.Port}", thumbprint ?? _server.CertificateThumbprint,
