@@ -120,10 +120,12 @@ public partial class FileBrowserControl : UserControl
 
     private async Task RefreshAsync(bool force = false)
     {
-        // A call made while another listing is in flight returns at once; it is not queued.
+        // A call made while another listing is in flight returns at once; it is not queued. A path
+        // changed meanwhile is listed when the one in flight ends, below.
         if (_isRefreshing || _client is null)
             return;
         _isRefreshing = true;
+        var listedPath = _currentPath;
 
         // The path text and Up state are set before listing, so they change even when the listing
         // fails.
@@ -157,6 +159,8 @@ public partial class FileBrowserControl : UserControl
             // refresh.
             _isRefreshing = false;
         }
+        if (listedPath != _currentPath)
+            await RefreshAsync(force: true);
     }
 
     private void ApplySort()
@@ -473,7 +477,16 @@ public partial class FileBrowserControl : UserControl
         }
         var remotePath = CombinePath(_currentPath, selected.Name);
 
-        await RunBatchAsync([(selected.Name, selected.Entry.Size, (Func<Task>)(() => _client!.DownloadFileAsync(remotePath, tempPath, new Progress<long>(ReportProgress))))], "Downloading");
+        // RunBatchAsync reports a failed download itself, so the flag only keeps a partial or
+        // missing file from being opened.
+        var downloaded = false;
+        await RunBatchAsync([(selected.Name, selected.Entry.Size, (Func<Task>)(async () =>
+        {
+            await _client!.DownloadFileAsync(remotePath, tempPath, new Progress<long>(ReportProgress));
+            downloaded = true;
+        }))], "Downloading");
+        if (!downloaded)
+            return;
 
         try
         {

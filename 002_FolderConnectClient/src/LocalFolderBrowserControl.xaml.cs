@@ -126,6 +126,8 @@ public partial class LocalFolderBrowserControl : UserControl
             // The text is always reset; it is shown only when the folder has no entries.
             OverlayText.Text = "This folder is empty";
             OverlayText.Visibility = items.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+            // A listing error from an earlier refresh no longer holds.
+            StatusText.Text = "";
             UpdateSummary();
         }
         catch (Exception ex)

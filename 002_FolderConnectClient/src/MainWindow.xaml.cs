@@ -207,6 +207,9 @@ public partial class MainWindow : Window
                 await RefreshInvitationAsync();
             }
 
+            // A retry after a failed hub connect replaces the server and presence client that the
+            // failed attempt started, so those are stopped first.
+            _p2pServer?.Stop();
             _p2pServer = new P2PFileServer(_certificateStore.LoadOrCreate());
             // These handlers touch WPF elements, so they are marshalled to the UI thread.
             _p2pServer.GuestConnected += guestId => Dispatcher.Invoke(() => AddActiveConnection(guestId));
@@ -219,6 +222,8 @@ public partial class MainWindow : Window
             // Runs in the background on the same server port that the relay connection uses.
             _ = _p2pServer.DiscoverPublicEndpointAsync(serverAddress.Host, 5091);
 
+            if (_presenceClient is not null)
+                await _presenceClient.DisposeAsync();
             _presenceClient = new PresenceClient(serverAddress, login.AccessToken, _settingsStore);
             _presenceClient.ConnectionStateChanged += state => Dispatcher.Invoke(() => UpdateStatus(state));
             _presenceClient.ConnectionRequested += message => Dispatcher.Invoke(() => AddIncomingRequest(message));

@@ -1,4 +1,7 @@
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
 using FolderConnect.Client.Services;
 using FolderConnect.Shared;
 using static FolderConnect.Tests.TestSupport;
@@ -66,6 +69,57 @@ public sealed class PeerSessionTests : IDisposable
         Assert.Equal(
             [(42, "CreateFolder", "docs"), (42, "Upload", "up.bin"), (42, "Download", "up.bin"), (42, "Rename", "moved.bin"), (42, "Delete", "docs")],
             operations);
+    }
+
+    [Fact]
+    public async Task UploadCutShortKeepsNoFileAndReportsNothing()
+    {
+        var operations = 0;
+        _server.FileOperationCompleted += (_, _, _, _, _) => Interlocked.Increment(ref operations);
+        var disconnected = NextAsync<string>(handler => _server.GuestDisconnected += handler);
+        _server.RegisterSession("guest", new HostedShareSession("session", _folder, All, 42));
+
+        // The guest's link drops after 10 of the 1000 bytes it announced.
+        using (var tcp = new TcpClient())
+        {
+            await tcp.ConnectAsync(IPAddress.Loopback, _server.Port);
+            await using var tls = new SslStream(tcp.GetStream(), false, (_, _, _, _) => true);
+            await tls.AuthenticateAsClientAsync("localhost");
+            await P2PFraming.WriteMessageAsync(tls, new P2PAuthRequest("guest", "session"));
+            Assert.True((await P2PFraming.ReadMessageAsync<P2PAuthResponse>(tls)).Success);
+            await P2PFraming.WriteMessageAsync(tls, new P2PRequest(P2POperationType.Upload, "cut.bin", Length: 1000));
+            Assert.True((await P2PFraming.ReadMessageAsync<P2PResponse>(tls)).Success);
+            await tls.WriteAsync(new byte[10]);
+        }
+
+        Assert.Equal("guest", await disconnected);
+        Assert.False(File.Exists(Path.Combine(_folder, "cut.bin")));
+        Assert.Equal(0, operations);
+    }
+
+    [Fact]
+    public async Task DownloadCutShortFails()
+    {
+        // A host whose link drops after 10 of the 1000 bytes it announced.
+        var certificate = NewPeerCertificate();
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var host = Task.Run(async () =>
+        {
+            using var tcp = await listener.AcceptTcpClientAsync();
+            await using var tls = new SslStream(tcp.GetStream());
+            await tls.AuthenticateAsServerAsync(certificate);
+            await P2PFraming.ReadMessageAsync<P2PAuthRequest>(tls);
+            await P2PFraming.WriteMessageAsync(tls, new P2PAuthResponse(true, ""));
+            await P2PFraming.ReadMessageAsync<P2PRequest>(tls);
+            await P2PFraming.WriteMessageAsync(tls, new P2PResponse(true, Length: 1000));
+            await tls.WriteAsync(new byte[10]);
+        });
+
+        await using var client = await P2PFileClient.ConnectAsync($"127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}",
+            certificate.Thumbprint, "guest", "session", _noServer, 42);
+        await Assert.ThrowsAsync<EndOfStreamException>(() => client.DownloadFileAsync("x.bin", Path.Combine(NewFolder(), "x.bin")));
+        await host;
     }
 
     [Fact]

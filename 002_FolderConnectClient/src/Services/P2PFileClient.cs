@@ -164,10 +164,10 @@ public sealed class P2PFileClient : IAsyncDisposable
                 // Reads are capped at the remaining count, so bytes of the next message are never
                 // consumed.
                 var read = await _stream.ReadAsync(buffer.AsMemory(0, (int)Math.Min(buffer.Length, remaining)), ct);
-                // If the stream ends early, the loop stops and the partial file stays on disk.
+                // If the stream ends early, the download fails and the partial file stays on disk.
                 if (read == 0)
                 {
-                    break;
+                    throw new EndOfStreamException("The host closed the connection before the whole file arrived.");
                 }
 
                 await output.WriteAsync(buffer.AsMemory(0, read), ct);

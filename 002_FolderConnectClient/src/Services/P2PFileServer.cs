@@ -324,8 +324,14 @@ public sealed class P2PFileServer
                 // Never reads past the declared length, so the next framed message stays unread.
                 // For example, 100000 bytes arrive as reads of up to 81920 and then 18080.
                 var read = await stream.ReadAsync(buffer.AsMemory(0, (int)Math.Min(buffer.Length, remaining)));
-                // A zero read means the guest closed the stream.
-                if (read == 0) break;
+                // A zero read means the guest closed the stream. The partial file is removed, and the
+                // throw ends this connection with no success reply and no completion event.
+                if (read == 0)
+                {
+                    await file.DisposeAsync();
+                    File.Delete(resolvedPath);
+                    throw new EndOfStreamException("The guest closed the connection before the whole file arrived.");
+                }
                 await file.WriteAsync(buffer.AsMemory(0, read));
                 remaining -= read;
             }
