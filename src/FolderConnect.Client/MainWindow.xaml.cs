@@ -220,7 +220,7 @@ public partial class MainWindow : Window
                 ReportFileActivity(connectionId, operationType, fileName, bytes);
             _p2pServer.Start();
             // Runs in the background on the same server port that the relay connection uses.
-            _ = _p2pServer.DiscoverPublicEndpointAsync(serverAddress.Host, 5091);
+            _ = _p2pServer.DiscoverPublicEndpointAsync(serverAddress.Host, P2PRelayDefaults.Port);
 
             if (_presenceClient is not null)
                 await _presenceClient.DisposeAsync();
@@ -444,8 +444,7 @@ public partial class MainWindow : Window
 
     private FolderPermissions GetSelectedPermissions()
     {
-        // Zero means no rights are granted.
-        FolderPermissions permissions = 0;
+        var permissions = FolderPermissions.None;
         if (ViewCheck.IsChecked) permissions |= FolderPermissions.View;
         if (DownloadCheck.IsChecked) permissions |= FolderPermissions.Download;
         if (UploadCheck.IsChecked) permissions |= FolderPermissions.Upload;
@@ -621,7 +620,7 @@ public partial class MainWindow : Window
         // Runs off the UI thread. A failed relay attempt is dropped silently.
         _ = Task.Run(async () =>
         {
-            try { await _p2pServer!.ConnectViaRelayAsync(serverHost, 5091, message.Token); }
+            try { await _p2pServer!.ConnectViaRelayAsync(serverHost, P2PRelayDefaults.Port, message.Token); }
             catch { }
         });
     }
