@@ -427,7 +427,7 @@ public partial class FileBrowserControl : UserControl
                 return;
 
             var remotePath = CombinePath(_currentPath, single.Name);
-            await RunBatchAsync([(single.Name, single.Entry.Size, (Func<Task>)(() => _client!.DownloadFileAsync(remotePath, saveDialog.FileName, new Progress<long>(ReportProgress))))], "Downloading");
+            await RunBatchAsync([(single.Name, single.Entry.Size, () => _client!.DownloadFileAsync(remotePath, saveDialog.FileName, new Progress<long>(ReportProgress)))], "Downloading");
         }
         else
         {
@@ -480,11 +480,11 @@ public partial class FileBrowserControl : UserControl
         // RunBatchAsync reports a failed download itself, so the flag only keeps a partial or
         // missing file from being opened.
         var downloaded = false;
-        await RunBatchAsync([(selected.Name, selected.Entry.Size, (Func<Task>)(async () =>
+        await RunBatchAsync([(selected.Name, selected.Entry.Size, async () =>
         {
             await _client!.DownloadFileAsync(remotePath, tempPath, new Progress<long>(ReportProgress));
             downloaded = true;
-        }))], "Downloading");
+        })], "Downloading");
         if (!downloaded)
             return;
 
